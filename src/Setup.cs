@@ -27,7 +27,7 @@ internal static class Packages
 	internal static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GALRELOR", "Adblock");
 	internal static readonly string Extension = Path.Combine(Root, "Chromium");
 	internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
-	internal const string Origin = "https://galrelor.example/adblock/";
+	internal static readonly string Origin = Environment.GetEnvironmentVariable("GALRELOR_ADBLOCK_ORIGIN") ?? "https://galrelor.example/adblock/";
 	private const int MaxPackage = 8388608;
 
 	internal static Stream Resource(string name)
