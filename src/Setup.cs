@@ -280,23 +280,20 @@ internal sealed class Setup : Form
 
 	private async void Install(bool? edge)
 	{
-		string version = null; Func<string> job = delegate { return Packages.Sync(edge == null); };
 		panel.Enabled = false;
 		try {
-			try {
-				version = await Task.Run(job);
-				// The Run entry is written only after the sync succeeded.
-				Configure(automatic.Checked);
-				if (edge == null) {
-					state.Text = "Version " + version + " liegt bereit. Für aktualisierte Dateien den Browser vollständig neu starten.";
-				} else {
-					OpenBrowser(edge.Value);
-					folder.SelectAll();
-					state.Text = "Version " + version + " liegt bereit. Im Browser Entwicklermodus einschalten, „Entpackte Erweiterung laden“ wählen und den Ordner unten auswählen.";
-				}
-			} catch (Exception ex) {
-				state.Text = ex.Message;
+			string version = await Task.Run(() => Packages.Sync(edge == null));
+			// The Run entry is written only after the sync succeeded.
+			Configure(automatic.Checked);
+			if (edge == null) {
+				state.Text = "Version " + version + " liegt bereit. Für aktualisierte Dateien den Browser vollständig neu starten.";
+			} else {
+				OpenBrowser(edge.Value);
+				folder.SelectAll();
+				state.Text = "Version " + version + " liegt bereit. Im Browser Entwicklermodus einschalten, „Entpackte Erweiterung laden“ wählen und den Ordner unten auswählen.";
 			}
+		} catch (Exception ex) {
+			state.Text = ex.Message;
 		} finally {
 			panel.Enabled = true;
 		}
