@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -52,7 +54,7 @@ internal static class Packages
 		// The signed text binds version, size and hash together. A valid signature over one
 		// release cannot be reused with another package's size or hash.
 		string message = "galrelor-adblock/chromium/v1\n" + release.version + "\n" +
-			release.size.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\n" + release.sha256;
+			release.size.ToString(CultureInfo.InvariantCulture) + "\n" + release.sha256;
 		// Provider type 24 is the RSA/AES provider, which supports SHA-256 signatures. The
 		// ephemeral flag keeps the key out of any persistent key container.
 		using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(
@@ -96,7 +98,7 @@ internal static class Packages
 		string manifestPath = Path.Combine(dir, "manifest.json");
 		// With no manifest, 0.0.0 is reported, so any verified release counts as newer.
 		if (!File.Exists(manifestPath)) { return new Version(0, 0, 0); }
-		var manifest = Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(manifestPath));
+		var manifest = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(manifestPath));
 		// This refuses to treat or replace a folder that holds some other extension.
 		if (!object.Equals(manifest["name"], "GALRELOR Adblock")) { throw new InvalidDataException("Unerwarteter Erweiterungsordner."); }
 		return new Version((string)manifest["version"]);
