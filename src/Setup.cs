@@ -30,7 +30,7 @@ internal static class Packages
 	internal static readonly string Extension = Path.Combine(Root, "Chromium");
 	internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 	internal static readonly string Origin = Environment.GetEnvironmentVariable("GALRELOR_ADBLOCK_ORIGIN") ?? "https://galrelor.example/adblock/";
-	private const int MaxPackage = 8388608;
+	private const int MaxPackage = 8 * 1024 * 1024;
 
 	internal static Stream Resource(string name)
 	{
