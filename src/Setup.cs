@@ -71,7 +71,7 @@ internal static class Packages
 	private static byte[] Download(string suffix, int limit)
 	{
 		HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Origin + suffix);
-		// Only the fixed origin is ever fetched. A redirect response fails the OK check below.
+		// Only the configured origin is ever fetched. A redirect response fails the OK check below.
 		request.AllowAutoRedirect = false;
 		request.Timeout = 20000;
 		request.ReadWriteTimeout = 20000;
